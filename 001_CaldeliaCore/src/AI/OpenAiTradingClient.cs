@@ -39,7 +39,7 @@ namespace Caldelia.Core.AI
             _apiKey = apiKey;
             // The Bearer header is set on the shared HttpClient's defaults, so a client passed in
             // by the caller carries this key for all its other requests too.
-            _http = http ?? new HttpClient { BaseAddress = new Uri("https://api.openai.com/v1/") };
+            _http = http ?? new HttpClient { BaseAddress = new Uri(Environment.GetEnvironmentVariable("OPENAI_BASE_URL") ?? "https://api.openai.com/v1/") };
             if (!string.IsNullOrWhiteSpace(apiKey))
             {
                 _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);

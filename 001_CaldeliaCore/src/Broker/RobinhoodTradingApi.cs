@@ -34,7 +34,7 @@ public sealed class RobinhoodTradingApi
 
         // The default base address lets requests use relative paths. A caller-supplied client must
         // set its own base address.
-        _http = http ?? new HttpClient { BaseAddress = new Uri("https://trading.robinhood.com") };
+        _http = http ?? new HttpClient { BaseAddress = new Uri(Environment.GetEnvironmentVariable("RH_API_BASE_URL") ?? "https://trading.robinhood.com") };
     }
 
     /// <summary>

@@ -505,11 +505,11 @@ public sealed class TradingEngine
                 new ProtectiveOrderRule(
                     Symbol: symbol,
                     Side: "sell",
-                    Operator: ">=" ,
+                    TriggerOp: ">=" ,
                     TriggerPrice: takeProfitPrice.Value,
                     OrderType: "limit",
                     Quantity: quantity,
-                    Price: takeProfitPrice.Value,
+                    LimitPrice: takeProfitPrice.Value,
                     StopPrice: null,
                     TimeInForce: "gtc"),
                 ct);

@@ -281,8 +281,7 @@ internal sealed class MainForm : System.Windows.Forms.Form
         using var dialog = new System.Windows.Forms.FolderBrowserDialog
         {
             Description = "Select the folder containing Caldelia.Web.exe or Caldelia.Web.dll",
-            InitialDirectory = System.IO.Directory.Exists(_webHostPath.Text) ? _webHostPath.Text : AppContext.BaseDirectory,
-            UseDescriptionForTitle = true
+            SelectedPath = System.IO.Directory.Exists(_webHostPath.Text) ? _webHostPath.Text : AppContext.BaseDirectory
         };
         if (dialog.ShowDialog(this) == System.Windows.Forms.DialogResult.OK)
         {

@@ -1,0 +1,12 @@
+namespace Caldelia.Manager;
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main(string[] args)
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new MainForm(ManagerOptions.Parse(args)));
+    }
+}

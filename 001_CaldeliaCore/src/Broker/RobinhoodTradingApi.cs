@@ -265,7 +265,7 @@ public sealed class RobinhoodTradingApi
             try
             {
                 if (child.Type == JTokenType.Date)
-                    return child.Value<DateTimeOffset>();
+                    return (DateTimeOffset)child;
 
                 if (child.Type == JTokenType.String)
                 {

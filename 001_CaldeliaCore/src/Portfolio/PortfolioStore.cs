@@ -46,7 +46,7 @@ public sealed class PortfolioStore
         TradeCreatedBy createdBy)
     {
         Execute(
-            $"INSERT INTO trades ({TradeColumns[4..]}) VALUES ($symbol, $side, $quantity, $price, $ts, $mode, $brokerOrderId, $reason, $expectedReturn, $createdBy)",
+            "INSERT INTO trades (symbol, side, quantity, price, timestamp_utc, mode, broker_order_id, decision_reason, decision_expected_return_pct, created_by) VALUES ($symbol, $side, $quantity, $price, $ts, $mode, $brokerOrderId, $reason, $expectedReturn, $createdBy)",
             ("$symbol", symbol),
             ("$side", side),
             ("$quantity", quantity),

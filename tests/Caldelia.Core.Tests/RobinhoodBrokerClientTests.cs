@@ -22,15 +22,17 @@ public sealed class RobinhoodBrokerClientTests
         _ => (201, "{}")
     };
 
+    private static EnvScope SignedBy(Key key, LoopbackServer server) => new(
+        ("RH_API_KEY", "rh-key"),
+        ("RH_API_PRIVKEY_B64", SigningKeys.PrivateKeyBase64(key)),
+        ("RH_API_BASE_URL", server.BaseUrl));
+
     [Fact]
     public async Task EveryCallIsSignedAndAnswersAreRead()
     {
-        using var key = Key.Create(SignatureAlgorithm.Ed25519, new KeyCreationParameters { ExportPolicy = KeyExportPolicies.AllowPlaintextExport });
+        using var key = SigningKeys.Create();
         using var server = new LoopbackServer(Answer);
-        using var env = new EnvScope(
-            ("RH_API_KEY", "rh-key"),
-            ("RH_API_PRIVKEY_B64", Convert.ToBase64String(key.Export(KeyBlobFormat.RawPrivateKey))),
-            ("RH_API_BASE_URL", server.BaseUrl));
+        using var env = SignedBy(key, server);
         IBrokerClient broker = new RobinhoodBrokerClient();
 
         Assert.Equal(1234.5m, await broker.GetCashAsync());
@@ -70,12 +72,9 @@ public sealed class RobinhoodBrokerClientTests
     [Fact]
     public async Task FailedCallThrowsWithBothBodies()
     {
-        using var key = Key.Create(SignatureAlgorithm.Ed25519, new KeyCreationParameters { ExportPolicy = KeyExportPolicies.AllowPlaintextExport });
+        using var key = SigningKeys.Create();
         using var server = new LoopbackServer(_ => (400, """{"detail":"Insufficient buying power."}"""));
-        using var env = new EnvScope(
-            ("RH_API_KEY", "rh-key"),
-            ("RH_API_PRIVKEY_B64", Convert.ToBase64String(key.Export(KeyBlobFormat.RawPrivateKey))),
-            ("RH_API_BASE_URL", server.BaseUrl));
+        using var env = SignedBy(key, server);
 
         var ex = await Assert.ThrowsAsync<HttpRequestException>(() => new RobinhoodBrokerClient().PlaceMarketOrderByAssetQuantityAsync("BTC", "USD", "buy", 1m));
 

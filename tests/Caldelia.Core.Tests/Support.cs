@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using NSec.Cryptography;
 
 namespace Caldelia.Core.Tests;
 
@@ -75,4 +76,13 @@ public sealed class EnvScope : IDisposable
         foreach (var (name, value) in _old)
             Environment.SetEnvironmentVariable(name, value);
     }
+}
+
+public static class SigningKeys
+{
+    /// <summary>A new Ed25519 key whose private half can be exported as RH_API_PRIVKEY_B64.</summary>
+    public static Key Create() =>
+        Key.Create(SignatureAlgorithm.Ed25519, new KeyCreationParameters { ExportPolicy = KeyExportPolicies.AllowPlaintextExport });
+
+    public static string PrivateKeyBase64(Key key) => Convert.ToBase64String(key.Export(KeyBlobFormat.RawPrivateKey));
 }

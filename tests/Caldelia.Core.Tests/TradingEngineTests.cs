@@ -5,7 +5,6 @@ using Caldelia.Core.Engine;
 using Caldelia.Core.Models;
 using Caldelia.Core.Portfolio;
 using Caldelia.Core.Runtime;
-using NSec.Cryptography;
 
 namespace Caldelia.Core.Tests;
 
@@ -43,13 +42,13 @@ public sealed class TradingEngineTests : IDisposable
             var p when p.Contains("holdings") => (200, """{"quantity":0,"price":50000}"""),
             _ => (201, "{}")
         });
-        using var key = Key.Create(SignatureAlgorithm.Ed25519, new KeyCreationParameters { ExportPolicy = KeyExportPolicies.AllowPlaintextExport });
+        using var key = SigningKeys.Create();
         using var env = new EnvScope(
             ("OPENAI_BASE_URL", server.BaseUrl + "v1/"),
             ("CRYPTOCOM_BASE_URL", server.BaseUrl + "exchange/v1/"),
             ("RH_API_BASE_URL", server.BaseUrl),
             ("RH_API_KEY", live ? "rh-key" : null),
-            ("RH_API_PRIVKEY_B64", live ? Convert.ToBase64String(key.Export(KeyBlobFormat.RawPrivateKey)) : null));
+            ("RH_API_PRIVKEY_B64", live ? SigningKeys.PrivateKeyBase64(key) : null));
         var engine = new TradingEngine(
             new OpenAiTradingClient("sk-test"),
             new CryptoComClient(),

@@ -48,9 +48,10 @@ public sealed class MarketDataAndIndicatorTests
         Assert.Equal(15d, _Indicators.ComputeSma(prices, 20));
         Assert.Equal(14d, _Indicators.ComputeEma(prices, 3), 9);
 
-        var series = Enumerable.Range(1, 30).Select(i => (double)(i * i % 17 + i)).ToList();
+        // The signal is the 9-period EMA of the 15 MACD values from the 26th price on.
+        var series = Enumerable.Range(1, 40).Select(i => (double)(i * i % 17 + i)).ToList();
         var (macd, signal, hist) = _Indicators.ComputeMacd(series);
-        Assert.Equal((8.070200910, 6.456160728, 1.614040182), (Math.Round(macd, 9), Math.Round(signal, 9), Math.Round(hist, 9)));
+        Assert.Equal((6.562319639, 6.774305704, -0.211986065), (Math.Round(macd, 9), Math.Round(signal, 9), Math.Round(hist, 9)));
 
         var (high, low, fib382, fib618) = _Indicators.ComputeFibonacci(prices);
         Assert.Equal((15d, 10d, 13.09, 11.91), (high, low, Math.Round(fib382, 9), Math.Round(fib618, 9)));

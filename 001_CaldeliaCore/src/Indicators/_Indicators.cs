@@ -43,14 +43,18 @@ public static class _Indicators
     }
 
     /// <summary>
-    /// With fewer than 26 prices, ema26 is just the last price.
+    /// With fewer than 26 prices, ema26 is just the last price. The signal is the 9-period EMA of
+    /// the MACD line from the 26th price on; with fewer than 9 MACD values it is the last one.
     /// </summary>
     public static (double macd, double signal, double hist) ComputeMacd(List<double> prices)
     {
         double ema12 = ComputeEma(prices, 12);
         double ema26 = ComputeEma(prices, 26);
         double macd  = ema12 - ema26;
-        double sig   = macd * 0.8;
+        int first = Math.Min(26, prices.Count);
+        var line = Enumerable.Range(first, prices.Count - first + 1)
+            .Select(n => ComputeEma(prices.Take(n).ToList(), 12) - ComputeEma(prices.Take(n).ToList(), 26)).ToList();
+        double sig   = ComputeEma(line, 9);
         double hist  = macd - sig;
         return (macd, sig, hist);
     }

@@ -17,6 +17,7 @@ public sealed class TradingEngineTests : IDisposable
     private readonly string _db = Path.Combine(Path.GetTempPath(), $"caldelia-engine-{Guid.NewGuid():N}.db");
     private readonly BotState _state = new();
     private readonly RuleSink _rules = new();
+    private bool _rejectStops;
 
     public void Dispose() => File.Delete(_db);
 
@@ -40,6 +41,7 @@ public sealed class TradingEngineTests : IDisposable
             var p when p.Contains("chat/completions") => (200, Chat(decision)),
             var p when p.Contains("accounts") => (200, """{"buying_power":"10000"}"""),
             var p when p.Contains("holdings") => (200, """{"quantity":0,"price":50000}"""),
+            _ when _rejectStops && r.Body.Contains("stop_loss") => (400, """{"detail":"Invalid stop price."}"""),
             _ => (201, "{}")
         });
         using var key = SigningKeys.Create();
@@ -85,6 +87,20 @@ public sealed class TradingEngineTests : IDisposable
         var snapshot = _state.GetSnapshot();
         Assert.Equal(("BUY", "BUY", 10000d, 50000d), (snapshot.LastDecisionAction, snapshot.LastTradeSide, snapshot.Cash, snapshot.LastPrice));
         Assert.Equal(60, snapshot.Candles.Count);
+    }
+
+    [Fact]
+    public async Task LiveBuyIsRecordedWhenTheStopOrderIsRejected()
+    {
+        _rejectStops = true;
+        var store = new PortfolioStore(_db);
+        using var server = await RunCycleAsync(Buy, live: true, store);
+
+        var trade = store.GetLastTrade()!;
+        Assert.Equal(("BUY", 0.02, "Live"), (trade.Side, trade.Quantity, trade.Mode));
+        Assert.Contains("Protective orders failed:", trade.DecisionReason);
+        Assert.Contains("Invalid stop price.", trade.DecisionReason);
+        Assert.Equal("BUY", _state.GetSnapshot().LastTradeSide);
     }
 
     [Fact]

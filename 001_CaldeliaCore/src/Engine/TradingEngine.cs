@@ -229,10 +229,19 @@ public sealed class TradingEngine
                     brokerOrderId = $"LIVE-{DateTime.UtcNow:yyyyMMddHHmmssfff}";
 
                     // Protective orders are armed only after live BUYs. Paper trades and sells get
-                    // none.
+                    // none. The market order has filled by now, so a failure here is noted in the
+                    // reason and the trade is still recorded.
                     if (side == "buy")
                     {
-                        var protection = await ApplyProtectiveOrdersAsync(symbol, qty, lastPrice, decision, ct);
+                        string protection;
+                        try
+                        {
+                            protection = await ApplyProtectiveOrdersAsync(symbol, qty, lastPrice, decision, ct);
+                        }
+                        catch (Exception ex)
+                        {
+                            protection = "Protective orders failed: " + ex.Message;
+                        }
                         if (!string.IsNullOrWhiteSpace(protection))
                         {
                             decision.Reason = string.IsNullOrWhiteSpace(decision.Reason)

@@ -74,7 +74,6 @@ static class RobinhoodStandIn
 
         IResult PlaceOrder(HttpContext ctx) => PlaceOrderIn(account, prices.LastPrice(), (string)ctx.Items["body"]!);
         app.MapPost("/api/v1/crypto/trading/orders/", PlaceOrder);
-        app.MapPost("/api/v1/crypto/orders/", PlaceOrder);
 
         app.MapPost("/api/v1/crypto/trading/orders/{id}/cancel/", (string id) =>
         {
@@ -92,7 +91,7 @@ static class RobinhoodStandIn
     }
 
     /// <summary>
-    /// Market orders (by asset_quantity or by notional) fill at once at the last price; other
+    /// Market orders (by asset_quantity or by quote_amount) fill at once at the last price; other
     /// types rest open. A buy needs the cash for quantity times its price, a sell the holdings.
     /// </summary>
     private static IResult PlaceOrderIn(Account account, decimal lastPrice, string body)
@@ -103,7 +102,7 @@ static class RobinhoodStandIn
         var config = order[$"{type}_order_config"] as JsonObject;
         decimal Read(JsonNode? node) => decimal.TryParse(node?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0m;
 
-        var quantity = order["notional"] is { } notional ? Math.Round(Read(notional) / lastPrice, 8) : Read(config?["asset_quantity"]);
+        var quantity = config?["quote_amount"] is { } amount ? Math.Round(Read(amount) / lastPrice, 8) : Read(config?["asset_quantity"]);
         var price = type switch
         {
             "market" => lastPrice,

@@ -52,10 +52,11 @@ public sealed class RobinhoodBrokerClientTests
 
         var posts = server.Requests.Where(r => r.Method == "POST").ToList();
         Assert.Equal(
-            new[] { "/api/v1/crypto/trading/orders/", "/api/v1/crypto/orders/", "/api/v1/crypto/trading/orders/", "/api/v1/crypto/trading/orders/", "/api/v1/crypto/trading/orders/", "/api/v1/crypto/trading/orders/new/cancel/" },
+            new[] { "/api/v1/crypto/trading/orders/", "/api/v1/crypto/trading/orders/", "/api/v1/crypto/trading/orders/", "/api/v1/crypto/trading/orders/", "/api/v1/crypto/trading/orders/", "/api/v1/crypto/trading/orders/new/cancel/" },
             posts.Select(r => r.PathAndQuery));
         Assert.Contains("\"side\":\"buy\",\"type\":\"market\",\"market_order_config\":{\"asset_quantity\":\"0.12345679\"}", posts[0].Body);
-        Assert.EndsWith("\"side\":\"sell\",\"type\":\"market\",\"notional\":25.0}", posts[1].Body);
+        Assert.StartsWith("{\"client_order_id\":", posts[1].Body);
+        Assert.Contains("\"side\":\"sell\",\"type\":\"market\",\"market_order_config\":{\"quote_amount\":\"25\"}", posts[1].Body);
         Assert.Contains("\"limit_order_config\":{\"asset_quantity\":\"0.1\",\"limit_price\":\"90\",\"time_in_force\":\"gtc\"}", posts[2].Body);
         Assert.Contains("\"stop_loss_order_config\":{\"asset_quantity\":\"0.1\",\"stop_price\":\"80\",\"time_in_force\":\"gtc\"}", posts[3].Body);
         Assert.Contains("\"stop_limit_order_config\":{\"asset_quantity\":\"0.1\",\"stop_price\":\"80\",\"limit_price\":\"79.5\",\"time_in_force\":\"gtc\"}", posts[4].Body);

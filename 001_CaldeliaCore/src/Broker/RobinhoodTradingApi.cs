@@ -567,13 +567,17 @@ public sealed class RobinhoodTradingApi
 
         var payload = new
         {
+            client_order_id = Guid.NewGuid().ToString(),
             symbol = baseAsset + "-" + quoteAsset,
             side = side.ToLowerInvariant(),
             type = "market",
-            notional = notionalUsd
+            market_order_config = new
+            {
+                quote_amount = notionalUsd.ToString(CultureInfo.InvariantCulture)
+            }
         };
 
-        await SendAsync<dynamic>(HttpMethod.Post, "/api/v1/crypto/orders/", payload, ct);
+        await PlaceCryptoOrderAsync(payload, ct);
     }
 
     public async Task<IReadOnlyList<BrokerOrder>> GetOpenLimitOrdersAsync(CancellationToken ct)

@@ -243,7 +243,7 @@ public sealed class RobinhoodTradingApi
                 if (child.Type == JTokenType.String)
                 {
                     var s = (child.Value<string>() ?? "").Trim();
-                    if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var inv))
+                    if (decimal.TryParse(s, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var inv))
                         return inv;
                     if (decimal.TryParse(s, out var cur))
                         return cur;
@@ -674,7 +674,7 @@ public sealed class RobinhoodTradingApi
             if (token.Type == JTokenType.String)
             {
                 var s = (token.Value<string>() ?? "").Trim();
-                if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out value))
+                if (decimal.TryParse(s, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
                     return true;
                 if (decimal.TryParse(s, out value))
                     return true;

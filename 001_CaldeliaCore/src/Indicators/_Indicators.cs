@@ -53,7 +53,8 @@ public static class _Indicators
         double macd  = ema12 - ema26;
         int first = Math.Min(26, prices.Count);
         var line = Enumerable.Range(first, prices.Count - first + 1)
-            .Select(n => ComputeEma(prices.Take(n).ToList(), 12) - ComputeEma(prices.Take(n).ToList(), 26)).ToList();
+            .Select(n => prices.Take(n).ToList())
+            .Select(prefix => ComputeEma(prefix, 12) - ComputeEma(prefix, 26)).ToList();
         double sig   = ComputeEma(line, 9);
         double hist  = macd - sig;
         return (macd, sig, hist);

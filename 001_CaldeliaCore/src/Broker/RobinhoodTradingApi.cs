@@ -563,8 +563,6 @@ public sealed class RobinhoodTradingApi
         decimal notionalUsd,
         CancellationToken ct)
     {
-        EnsureConfigured();
-
         var payload = new
         {
             client_order_id = Guid.NewGuid().ToString(),

@@ -66,9 +66,9 @@ public static class _Indicators
         double swingHigh = prices.Max();
         double swingLow = prices.Min();
         double range = swingHigh - swingLow;
-        double fib0   = swingHigh - range * 0.382; // using 0.382 for retracement level
-        double fib100 = swingHigh - range * 0.618; // using 0.618 for retracement level
-        return (swingHigh, swingLow, fib0, fib100);
+        double fib382 = swingHigh - range * 0.382; // using 0.382 for retracement level
+        double fib618 = swingHigh - range * 0.618; // using 0.618 for retracement level
+        return (swingHigh, swingLow, fib382, fib618);
     }
 
     public static (double swingHigh, double swingLow, double fib382, double fib618) ComputeFibonacci(

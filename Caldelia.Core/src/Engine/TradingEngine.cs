@@ -98,12 +98,12 @@ public sealed class TradingEngine
         var minusDi14 = adx.MinusDi;
         var trendRegime = GetTrendRegime(adx14);
 
-        var highs = candlesLong.Select(c => c.Close).ToList();
+        var closesLong = candlesLong.Select(c => c.Close).ToList();
         var rsi14 = Indicators._Indicators.ComputeRsi(closes, 14);
-        var Ema20 = Indicators._Indicators.ComputeEma(closes, 20);
-        var Ema50 = Indicators._Indicators.ComputeEma(closes, 50);
+        var ema20 = Indicators._Indicators.ComputeEma(closes, 20);
+        var ema50 = Indicators._Indicators.ComputeEma(closes, 50);
         var (macd, signal, hist) = Indicators._Indicators.ComputeMacd(closes);
-        var fib = Indicators._Indicators.ComputeFibonacci(highs, 100);
+        var fib = Indicators._Indicators.ComputeFibonacci(closesLong, 100);
 
         var ctx = new
         {
@@ -115,7 +115,7 @@ public sealed class TradingEngine
             Equity = equity,
             regime = new { Adx = adx14, PlusDi = plusDi14, MinusDi = minusDi14, Regime = trendRegime },
             position = new { Qty = posQty, AvgPrice = posAvgPrice, Value = positionValueUsd, UnrealizedPnlUsd = unrealizedPnlUsd, IsOpen = posQty > 0d },
-            indicators = new { Rsi14 = rsi14, Ema20 = Ema20, Ema50 = Ema50, Macd = macd, MacdSignal = signal, MacdHist = hist },
+            indicators = new { Rsi14 = rsi14, Ema20 = ema20, Ema50 = ema50, Macd = macd, MacdSignal = signal, MacdHist = hist },
             fib = fib
         };
 
@@ -153,8 +153,8 @@ public sealed class TradingEngine
             m.PositionQty = posQty;
             m.PositionAvgPrice = posAvgPrice;
             m.Rsi14 = rsi14;
-            m.Ema20 = Ema20;
-            m.Ema50 = Ema50;
+            m.Ema20 = ema20;
+            m.Ema50 = ema50;
             m.Macd = macd;
             m.MacdSignal = signal;
             m.MacdHist = hist;

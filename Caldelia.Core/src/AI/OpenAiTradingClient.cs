@@ -248,8 +248,7 @@ namespace Caldelia.Core.AI
                 if (string.IsNullOrWhiteSpace(content))
                     return Hold("Model returned empty content.");
 
-                var parsed = ParseAndNormalizeDecision(content);
-                return parsed;
+                return ParseAndNormalizeDecision(content);
             }
             catch (Exception ex)
             {
@@ -350,7 +349,7 @@ namespace Caldelia.Core.AI
             var actionFromModel = NormalizeAction(GetString(root, "action"));
             var reasonFromModel = GetString(root, "reason") ?? string.Empty;
 
-            var normalized = new TradingDecision
+            return new TradingDecision
             {
                 Action = actionFromModel,
                 SizePct = GetDecimal(root, "size_pct") ?? 0m,
@@ -362,8 +361,6 @@ namespace Caldelia.Core.AI
                 ExpectedReturnPct = expectedReturn,
                 Reason = reasonFromModel
             };
-
-            return normalized;
         }
 
         /// <summary>

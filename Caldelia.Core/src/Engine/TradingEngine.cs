@@ -286,7 +286,7 @@ public sealed class TradingEngine
         }
 
         // The stored reason includes any protection or paper-trade notes appended above.
-        _lastReason = decision?.Reason;
+        _lastReason = decision.Reason;
     }
 
     private async Task<(decimal Cash, decimal HoldingsUsd)> RefreshBrokerBalancesAsync(decimal lastPrice, CancellationToken ct)
@@ -323,8 +323,6 @@ public sealed class TradingEngine
 
     private static List<LinePoint> ComputeEmaSeries(List<Candle> candles, int period)
     {
-        static long ToUnixSeconds(DateTime dt) => new DateTimeOffset(dt).ToUnixTimeSeconds();
-
         if (candles == null || candles.Count < period)
         {
             return new List<LinePoint>();
@@ -337,11 +335,11 @@ public sealed class TradingEngine
         // empty series.
         var ema = closes.Take(period).Average();
         var series = new List<LinePoint>();
-        series.Add(new LinePoint(ToUnixSeconds(candles[period - 1].OpenTime), ema));
+        series.Add(new LinePoint(ToUnixTime(candles[period - 1].OpenTime), ema));
         for (int i = period; i < closes.Count; i++)
         {
             ema = (closes[i] - ema) * k + ema;
-            series.Add(new LinePoint(ToUnixSeconds(candles[i].OpenTime), ema));
+            series.Add(new LinePoint(ToUnixTime(candles[i].OpenTime), ema));
         }
         return series;
     }
@@ -545,7 +543,6 @@ public sealed class TradingEngine
             return 0;
         }
 
-        var count = Math.Max(1, candles.Count - 14);
         var ranges = new List<double>(candles.Count - 1);
 
         for (var i = 1; i < candles.Count; i++)
